@@ -1,0 +1,32 @@
+using System.IO;
+using System.Diagnostics;
+
+namespace PelsatecInstallerLauncher
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            var registry = new Registry();
+
+            // Any non-empty value counts as set, so "False" also triggers a launch.
+            if (registry.GetKey("RunInstaller") != string.Empty)
+            {
+                var installDir = registry.GetKey("InstallDir");
+                installDir = installDir + "\\Pelsatec.exe";
+
+                if (File.Exists(installDir))
+                {
+                    var p = new Process();
+                    p.StartInfo.FileName = installDir;
+                    p.Start();
+                    p.WaitForExit();
+                }
+
+                // Cleared even when the executable is missing, so the launch is attempted once
+                // only.
+                registry.DeleteKey("RunInstaller");
+            }
+        }
+    }
+}
