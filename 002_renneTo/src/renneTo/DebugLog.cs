@@ -10,8 +10,9 @@ namespace renneTo
     {
         public static void CreateEntry(string description)
         {
-            // Fixed absolute folder, created on first use.
-            string logDir = @"C:\solraRaLog";
+            // Fixed folder at the root of the current drive (C:\solraRaLog on Windows, /solraRaLog
+            // under Mono), created on first use.
+            string logDir = @"\solraRaLog";
 
             if (!Directory.Exists(logDir))
             {

@@ -47,6 +47,9 @@ namespace renneTo
 
                 // Setup the heigth we are going to use for the reflection effect. This is _Reflectivity/255 of the height of the original image.
                 int reflectionHeight = _Image.Height * _Reflectivity / 255;
+                // No bitmap can be 0 pixels high: with no reflection the picture alone is returned.
+                if (reflectionHeight == 0)
+                    return imageWithReflection;
 
 
                 // Create a new bitmap in which we will draw the mirrored, cropped version of the original image.

@@ -13,6 +13,7 @@ using System.Text;
 using MySql.Data.MySqlClient;
 using System.Reflection;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace renneTo
 {
@@ -282,9 +283,10 @@ namespace renneTo
         /// over the explicitly defined get_PropertyName and set_PropertyName 
         /// methods.
         /// </summary>
+        /// <param name="nullValue">The value to be stored as NULL</param>
         /// <param name="v">The value to be stored</param>
         /// <param name="methods">Optional list of methods</param>
-        protected void SetProperty(Object v, object nullValue, params MethodBase[] methods)
+        protected void SetProperty(object nullValue, Object v, params MethodBase[] methods)
         {
             MethodBase mi = null;
 
@@ -339,14 +341,23 @@ namespace renneTo
         }
 
         /// <summary>
+        /// As GetProperty(nullValue), with null for missing values.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected object GetProperty()
+        {
+            return GetProperty(null, 2);
+        }
+
+        /// <summary>
         /// This must be called directly from a get_ accessor. Missing, DBNull and unknown values
         /// all return the caller's nullValue.
         /// </summary>
-        protected object GetProperty(Object nullValue)
+        protected object GetProperty(Object nullValue, int callerFrame = 1)
         {
             // replaces a huge number of get_ methods
             StackTrace st = new StackTrace();
-            StackFrame sf = st.GetFrame(1);
+            StackFrame sf = st.GetFrame(callerFrame);
             MethodBase mi = sf.GetMethod();
             if (!mi.IsSpecialName)
                 return nullValue;
@@ -708,7 +719,7 @@ namespace renneTo
                         stack.Push(reader = idCmd.ExecuteReader());
                         // read the identity
                         if (reader.Read())
-                            setValues[idColumn] = (int)(Int64)reader[0];
+                            setValues[idColumn] = Convert.ToInt32(reader[0]);
                     }
                 }
                 catch (MySqlException mse)
@@ -829,8 +840,8 @@ namespace renneTo
             // if an ID column is in use, there will be an ID property...
             if (usesID)
             {
-                // if the ID field is null, we're inserting
-                if (setValues[idColumn] == null)
+                // if the ID field is null or 0, we're inserting
+                if (setValues[idColumn] == null || setValues[idColumn].Equals(0))
                     DBInsert();
                 else
                     DBUpdate();

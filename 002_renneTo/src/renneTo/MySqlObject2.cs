@@ -582,10 +582,9 @@ namespace renneTo
                     MySqlDataReader reader = cmd2.ExecuteReader();
                     if (reader.Read())
                     {
-                        DebugLog.CreateEntry("Returned ID: " + (int)(Int64)reader[0]);
-                        // The ID is narrowed from Int64 to int; values above Int32.MaxValue
-                        // overflow here.
-                        setValues[idColumn] = (int)(Int64)reader[0];
+                        DebugLog.CreateEntry("Returned ID: " + Convert.ToInt32(reader[0]));
+                        // The ID is narrowed to int; values above Int32.MaxValue overflow here.
+                        setValues[idColumn] = Convert.ToInt32(reader[0]);
                     }
                 }
             }

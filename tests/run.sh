@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Builds everything and runs all tests against the services of tests/services.sh, which it starts
+# on a fresh database and stops again at the end.
+set -eu
+cd "$(dirname "$0")/.."
+bash tests/services.sh stop
+rm -rf .testdata/mysql
+bash tests/services.sh
+trap 'bash tests/services.sh stop' EXIT
+export MONO_IOMAP=all
+xvfb-run -a dotnet test Pelsatec.slnx "$@"
