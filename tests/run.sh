@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")/.."
 bash tests/services.sh stop
-rm -rf .testdata/mysql
+rm -rf .testdata/mysql .testdata/mail
 bash tests/services.sh
 trap 'bash tests/services.sh stop' EXIT
 export MONO_IOMAP=all

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts in the background what the tests and tries need: a MariaDB server on 127.0.0.1:3307
-# (database and user "pelsatec", password "pelsatec") with a data folder of its own in .testdata/.
+# (database and user "pelsatec", password "pelsatec") with a data folder of its own in .testdata/,
+# and smtp-sink on 127.0.0.1:2525 as the mail server, saving each message in .testdata/mail/.
 # "bash tests/services.sh stop" stops them again.
 set -eu
 cd "$(dirname "$0")/.."
@@ -15,6 +16,9 @@ if [ "${1:-start}" = stop ]; then
   done
   exit 0
 fi
+mkdir -p "$data/mail"
+/usr/sbin/smtp-sink -u "$(id -un)" -d "$data/mail/%M." 127.0.0.1:2525 10 > "$data/smtp-sink.log" 2>&1 &
+echo $! > "$data/smtp-sink.pid"
 if [ ! -d "$data/mysql/mysql" ]; then
   mariadb-install-db --no-defaults --user="$(id -un)" --datadir="$data/mysql" > "$data/install.log" 2>&1
 fi

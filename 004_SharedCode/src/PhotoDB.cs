@@ -356,7 +356,7 @@ public class PhotoDB
 
     //return random file name from given parameters
     //returns null if no photo is found in the set
-    private string RandomPhotoFileName(PublishingSet setToUse, int subscriberID)
+    internal string RandomPhotoFileName(PublishingSet setToUse, int subscriberID)
     {
         // Repeats the early count calls made in CurrentPhotoSet before the heavier queries.
         new SubscriptionTag().DBCount(string.Empty);

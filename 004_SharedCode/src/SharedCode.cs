@@ -31,9 +31,9 @@ public class Capability : MySqlObject
         get { return (string)GetProperty (""); }
         set { SetProperty ("", value, System.Reflection.MethodBase.GetCurrentMethod ()); }
     }
-    public PreFree DBFind (int ID) { return DBFind<PreFree> (ID); }
-    public PreFree[] DBFind (string whereClause, string orderByClause, params MySqlParameter[] sqlParams) { return DBFind<PreFree> (whereClause, orderByClause, sqlParams); }
-    public List<PreFree> DBFindList(string whereClause, string orderByClause, params MySqlParameter[] sqlParams) { return DBFindList<PreFree>(whereClause, orderByClause, sqlParams); }
+    public Capability DBFind (int ID) { return DBFind<Capability> (ID); }
+    public Capability[] DBFind (string whereClause, string orderByClause, params MySqlParameter[] sqlParams) { return DBFind<Capability> (whereClause, orderByClause, sqlParams); }
+    public List<Capability> DBFindList(string whereClause, string orderByClause, params MySqlParameter[] sqlParams) { return DBFindList<Capability>(whereClause, orderByClause, sqlParams); }
 
 }
 public class AuthCode : MySqlObject
@@ -273,7 +273,17 @@ public class Download : MySqlObject
         if (publisher == null)
             return newDownload;
 
-        throw new Exception("The method or operation is not implemented.");
+        string filename = new PhotoDB().RandomPhotoFileName(SetToUse, subscriberID);
+        if (filename == null)
+            return newDownload;
+
+        newDownload = new Download();
+        newDownload.DownloadDate = DateTime.Today;
+        newDownload.Filename = filename;
+        newDownload.PublisherID = SetToUse.PublisherID;
+        newDownload.SubscriberID = subscriberID;
+        newDownload.DBSave();
+        return newDownload;
     }
     //Returns the downloads of the specified publisher's images by other users
     //within the last daysBack days

@@ -28,5 +28,10 @@ public class SubscriptionTag : MySqlObject
 		set { SetProperty(value, MethodInfo.GetCurrentMethod()); }
 	}
 
+	public bool IsWanted {
+		get { return (bool) GetProperty(false); }
+		set { SetProperty(value, MethodInfo.GetCurrentMethod()); }
+	}
+
 	#endregion
 }

@@ -284,15 +284,16 @@ public class Upload : MySqlObject
         get
         {
             if (System.IO.File.Exists(ThumbnailPath))
-                return System.Drawing.Image.FromFile(ThumbnailPath);
+                return System.Drawing.Image.FromFile(System.IO.Path.GetFullPath(ThumbnailPath));
             if (System.IO.File.Exists(FilePath))
-                return System.Drawing.Image.FromFile(FilePath);
+                return System.Drawing.Image.FromFile(System.IO.Path.GetFullPath(FilePath));
             return null;
         }
     }
     #region Utility funcs
     /// <summary>
-    /// Creates a Thumbnail version of the image at the given path if it doesn't exist yet.
+    /// Creates a Thumbnail version of the image at the given path if it doesn't exist yet. The
+    /// image calls get full paths, as GDI+ under Mono does not map the backslashes itself.
     /// </summary>
     private void AssureThumbnailExistance(string path)
     {
@@ -303,14 +304,14 @@ public class Upload : MySqlObject
             {
                 try
                 {
-                    System.Drawing.Image origImage = System.Drawing.Image.FromFile(FilePath);
+                    System.Drawing.Image origImage = System.Drawing.Image.FromFile(System.IO.Path.GetFullPath(FilePath));
                     // The aspect ratio is kept. For example, a 1600x1200 image with
                     // ThumbnailHeight 100 gives ratio 1.333 and a width of 133.
                     double ratio = ((double)origImage.Width) / origImage.Height;
                     int newHeight = int.Parse(System.Web.Configuration.WebConfigurationManager.AppSettings["ThumbnailHeight"]);
                     int newWidth = (int)(newHeight * ratio);
                     System.Drawing.Image thumbnail = origImage.GetThumbnailImage(newWidth, newHeight, null, System.IntPtr.Zero);
-                    thumbnail.Save(path);
+                    thumbnail.Save(System.IO.Path.GetFullPath(path));
                     thumbnail.Dispose();
                     origImage.Dispose();
                 }
