@@ -8,4 +8,4 @@ rm -rf .testdata/mysql .testdata/mail
 bash tests/services.sh
 trap 'bash tests/services.sh stop' EXIT
 export MONO_IOMAP=all
-xvfb-run -a dotnet test Pelsatec.slnx "$@"
+xvfb-run -a dotnet test Pelsatec.slnx -m:1 "$@"

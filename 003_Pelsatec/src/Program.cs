@@ -15,9 +15,9 @@ namespace Pelsatec
         static void Main(string[] args)
         {
             Registry reg = new SharedCode.Registry();
-            // Logging is on whenever doLogging holds any non-empty value; log files then go to a
+            // Logging is on whenever DoLogging holds any non-empty value; log files then go to a
             // Log folder beside the folder in the NowPlaying key.
-            if (reg.GetKey("doLogging") != string.Empty)
+            if (reg.GetKey("DoLogging") != string.Empty)
             {
                 Log.DirectoryPath = reg.GetKey("NowPlaying") + "\\..\\Log\\";
                 doLogging = true;
