@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Starts in the background what the tests and tries need: a MariaDB server on 127.0.0.1:3307
-# (database and user "pelsatec", password "pelsatec") with a data folder of its own in .testdata/,
-# and smtp-sink on 127.0.0.1:2525 as the mail server, saving each message in .testdata/mail/.
+# (databases "pelsatec" and "pelsatec_service", user "pelsatec", password "pelsatec") with a data
+# folder of its own in .testdata/, smtp-sink on 127.0.0.1:2525 as the mail server, saving each
+# message in .testdata/mail/, and the web-service stand-in on 127.0.0.1:8089 (built beforehand
+# with "dotnet build Pelsatec.slnx"; it serves .testdata/service/PelsatecSetup.exe as the update).
 # "bash tests/services.sh stop" stops them again.
 set -eu
 cd "$(dirname "$0")/.."
@@ -27,5 +29,11 @@ mariadbd --no-defaults --user="$(id -un)" --datadir="$data/mysql" --socket="$dat
   > "$data/mariadb.log" 2>&1 &
 for _ in $(seq 60); do mariadb --socket="$data/mysql.sock" -e 'select 1' >/dev/null 2>&1 && break; sleep 1; done
 mariadb --socket="$data/mysql.sock" -e "CREATE DATABASE IF NOT EXISTS pelsatec;
+  CREATE DATABASE IF NOT EXISTS pelsatec_service;
   CREATE USER IF NOT EXISTS 'pelsatec'@'127.0.0.1' IDENTIFIED BY 'pelsatec';
-  GRANT ALL ON pelsatec.* TO 'pelsatec'@'127.0.0.1';"
+  GRANT ALL ON pelsatec.* TO 'pelsatec'@'127.0.0.1';
+  GRANT ALL ON pelsatec_service.* TO 'pelsatec'@'127.0.0.1';"
+mkdir -p "$data/service"
+[ -f "$data/service/PelsatecSetup.exe" ] || cp 003_Pelsatec/bin/Debug/net48/Pelsatec.exe "$data/service/PelsatecSetup.exe"
+MONO_IOMAP=all mono stubs/PelsatecService/bin/Debug/net48/PelsatecService.exe 8089 > "$data/service.log" 2>&1 &
+echo $! > "$data/service.pid"

@@ -6,7 +6,7 @@ using System;
 /// </summary>
 public class Registry
 {
-    private const string COMPANY = "j'Renroza Enterprises, Inc.";
+    private const string COMPANY = "Contoso Ltd";
     private const string APPLICATION = "Pelsatec";
 
     public Registry()

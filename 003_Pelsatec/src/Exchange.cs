@@ -204,7 +204,7 @@ namespace Pelsatec
                 string[] photoFrameStagingFiles = Directory.GetFiles(ppfFolder);
                 foreach (string photo in photoFrameStagingFiles)
                 {
-                    string filename = photo.Substring(photo.LastIndexOf(@"\") + 1);
+                    string filename = Path.GetFileName(photo);
 
                     try
                     {
@@ -425,7 +425,7 @@ namespace Pelsatec
 				if ((!localFilePath.EndsWith("PelsatecWallpaper.bmp")) && (!localFilePath.EndsWith("Photoset.xml")))
 				{
 					bool found = false;
-					string relativePath = localFilePath.Substring(NowPlayingFolder.Length + 1).ToLower();
+					string relativePath = localFilePath.Substring(NowPlayingFolder.Length + 1).Replace('/', '\\').ToLower();
 					foreach (PelsatecWeb4.Photo thePhoto in manifest.PhotosIHave)
 					{
 						if (thePhoto.Filename.ToLower() == relativePath)

@@ -105,11 +105,23 @@ namespace Pelsatec
             slideTimer.Tick += delegate { ShowNextPhoto(); };
         }
 
+        /// <summary>
+        /// A Photoset.xml that cannot be read leaves the set empty: Exchange writes an empty set as
+        /// a lone &lt;Photoset&gt; line.
+        /// </summary>
         private void LoadPhotos()
         {
             string photosetPath = nowPlayingFolder + "\\Photoset.xml";
             if (nowPlayingFolder != string.Empty && File.Exists(photosetPath))
-                photos = PhotoInfo.FromText(File.ReadAllText(photosetPath)).Photos;
+            {
+                try
+                {
+                    photos = PhotoInfo.FromText(File.ReadAllText(photosetPath)).Photos;
+                }
+                catch (System.Xml.XmlException)
+                {
+                }
+            }
         }
 
         private void StartSync()
