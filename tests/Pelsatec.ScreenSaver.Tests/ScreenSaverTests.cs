@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Pelsatec.Tests
+namespace Pelsatec.ScreenSaver.Tests
 {
     public class ScreenSaverTests
     {

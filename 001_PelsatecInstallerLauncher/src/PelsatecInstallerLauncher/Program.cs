@@ -13,7 +13,7 @@ namespace PelsatecInstallerLauncher
             if (registry.GetKey("RunInstaller") != string.Empty)
             {
                 var installDir = registry.GetKey("InstallDir");
-                installDir = installDir + "\\Pelsatec.exe";
+                installDir = Path.Combine(installDir, "Pelsatec.exe");
 
                 if (File.Exists(installDir))
                 {
