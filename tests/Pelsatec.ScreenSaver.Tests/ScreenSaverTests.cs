@@ -61,7 +61,9 @@ namespace Pelsatec.ScreenSaver.Tests
             File.WriteAllText(Path.Combine(nowPlaying, "Photoset.xml"), PHOTOSET);
             SharedCode.Registry registry = new SharedCode.Registry();
             registry.SetKey("NowPlaying", nowPlaying);
+            // The screen saver's own sync then has nothing to do (the 6-hour rule).
             registry.SetKey("LastUpdate", DateTime.Now.ToString());
+            registry.Delete("PreviousError");
 
             using (ScreenSaverForm form = new ScreenSaverForm(Screen.PrimaryScreen))
             {

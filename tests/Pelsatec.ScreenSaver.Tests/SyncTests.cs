@@ -194,18 +194,20 @@ namespace Pelsatec.ScreenSaver.Tests
         public void ReceivedPhotosReachThePhotoFrameAndKeepCountHolds()
         {
             Upload[] uploads = { Publish(help, "a"), Publish(help, "b"), Publish(help, "c") };
-            string frame = Folder("Frame");
             registry.SetKey("PhotoFrame_Support", true);
             registry.SetKey("PhotoFrame_LimitCount", true);
             registry.SetKey("PhotoFrame_KeepCount", "2");
-            registry.SetKey("PhotoFrame_Location", frame);
 
-            // The first sync receives the photos and stages them (each just after it counts as
-            // received), the next copies them to the frame.
+            // Received photos are staged for the frame; once the frame is there, the next sync
+            // copies them to it.
             Sync();
             string staging = Path.Combine(root, "Photo Frame Staging");
-            for (int wait = 0; wait < 100 && !(Directory.Exists(staging) && Directory.GetFiles(staging).Length == 3); wait++)
+            Func<Upload, bool> isStaged = u => new FileInfo(Path.Combine(staging, u.UserID + "_" + u.Filename)).Exists
+                && new FileInfo(Path.Combine(staging, u.UserID + "_" + u.Filename)).Length == new FileInfo(NowPlaying(u.UserID + "/" + u.Filename)).Length;
+            for (int wait = 0; wait < 100 && !uploads.All(isStaged); wait++)
                 Thread.Sleep(100);
+            string frame = Folder("Frame");
+            registry.SetKey("PhotoFrame_Location", frame);
             Sync();
 
             string[] onFrame = Directory.GetFiles(frame).Select(Path.GetFileName).ToArray();

@@ -70,7 +70,7 @@ namespace Pelsatec.Tests
             PhotoDB photoDB = new PhotoDB();
 
             int fromFriend = 0, fromTheme = 0;
-            for (int round = 0; round < 6; round++)
+            for (int round = 0; round < 10; round++)
             {
                 Photo[] set = photoDB.CurrentPhotoSet(subscriber.UserID);
                 fromFriend += CountFrom(set, friend);
@@ -79,7 +79,7 @@ namespace Pelsatec.Tests
             }
 
             // Nine tickets against three: three quarters of the picks are expected from the friend.
-            Assert.Equal(60, fromFriend + fromTheme);
+            Assert.Equal(100, fromFriend + fromTheme);
             Assert.True(fromFriend > 1.5 * fromTheme, fromFriend + " against " + fromTheme);
         }
 
