@@ -202,8 +202,11 @@ namespace Pelsatec.ScreenSaver.Tests
             // copies them to it.
             Sync();
             string staging = Path.Combine(root, "Photo Frame Staging");
-            Func<Upload, bool> isStaged = u => new FileInfo(Path.Combine(staging, u.UserID + "_" + u.Filename)).Exists
-                && new FileInfo(Path.Combine(staging, u.UserID + "_" + u.Filename)).Length == new FileInfo(NowPlaying(u.UserID + "/" + u.Filename)).Length;
+            Func<Upload, bool> isStaged = u =>
+            {
+                FileInfo staged = new FileInfo(Path.Combine(staging, u.UserID + "_" + u.Filename));
+                return staged.Exists && staged.Length == new FileInfo(NowPlaying(u.UserID + "/" + u.Filename)).Length;
+            };
             for (int wait = 0; wait < 100 && !uploads.All(isStaged); wait++)
                 Thread.Sleep(100);
             string frame = Folder("Frame");
