@@ -38,6 +38,9 @@ namespace PelsatecService
         {
             using (HttpListenerResponse response = context.Response)
             {
+                // Mono's HttpListener drops idle kept-alive connections, which a client may be
+                // reusing at that moment: each answer closes its connection instead.
+                response.KeepAlive = false;
                 XmlElement operation = null;
                 try
                 {
