@@ -197,7 +197,8 @@ namespace Pelsatec
                 WriteToLog("Digital picture frame appears to be connected, copying files to it.");
                 SetText(txtStatus, "Digital picture frame appears to be connected, copying files to it.");
 
-                // remove extra photos on digital photo frame.
+                // remove extra photos on digital photo frame; with nothing staged the folder is missing.
+                Directory.CreateDirectory(ppfFolder);
                 RemoveExtraPhotoFrameFiles(ppfFolder);
 
 

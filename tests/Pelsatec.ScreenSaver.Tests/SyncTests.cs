@@ -197,10 +197,13 @@ namespace Pelsatec.ScreenSaver.Tests
             registry.SetKey("PhotoFrame_Support", true);
             registry.SetKey("PhotoFrame_LimitCount", true);
             registry.SetKey("PhotoFrame_KeepCount", "2");
+            string frame = Folder("Frame");
+            registry.SetKey("PhotoFrame_Location", frame);
 
-            // Received photos are staged for the frame; once the frame is there, the next sync
-            // copies them to it.
-            Sync();
+            // Nothing is staged before the first sync; the photos it receives are staged for the
+            // frame, and the next sync copies them to it.
+            Assert.Equal("Pelsatec Sync is finished.", Sync());
+            Assert.Equal("", registry.GetKey("PreviousError"));
             string staging = Path.Combine(root, "Photo Frame Staging");
             Func<Upload, bool> isStaged = u =>
             {
@@ -209,8 +212,6 @@ namespace Pelsatec.ScreenSaver.Tests
             };
             for (int wait = 0; wait < 100 && !uploads.All(isStaged); wait++)
                 Thread.Sleep(100);
-            string frame = Folder("Frame");
-            registry.SetKey("PhotoFrame_Location", frame);
             Sync();
 
             string[] onFrame = Directory.GetFiles(frame).Select(Path.GetFileName).ToArray();
