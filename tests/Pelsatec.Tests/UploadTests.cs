@@ -59,6 +59,14 @@ namespace Pelsatec.Tests
         }
 
         [Fact]
+        public void ErrorSlideIsAnUnsavedUploadWithIDZero()
+        {
+            Photo slide = new Photo { Filename = "0\\ErrorAnnouncement.gif", Caption = "Error", By = "Pelsatec" };
+            ImageButton button = (ImageButton)slide.GetImageButton("Photo.aspx", "");
+            Assert.EndsWith("UploadID=0", button.PostBackUrl);
+        }
+
+        [Fact]
         public void DescriptionFromClientPathDropsTheNumberAfterNo()
         {
             Func<string, string> describe = path => new Upload { ClientPath = path }.DescriptionFromClientPath;

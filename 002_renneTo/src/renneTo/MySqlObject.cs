@@ -341,12 +341,14 @@ namespace renneTo
         }
 
         /// <summary>
-        /// As GetProperty(nullValue), with null for missing values.
+        /// As GetProperty(nullValue), with the default of the getter's return type for missing
+        /// values: 0 for int, DateTime.MinValue for DateTime, null for string.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected object GetProperty()
         {
-            return GetProperty(null, 2);
+            Type type = ((MethodInfo)new StackFrame(1).GetMethod()).ReturnType;
+            return GetProperty(type.IsValueType ? Activator.CreateInstance(type) : null, 2);
         }
 
         /// <summary>
