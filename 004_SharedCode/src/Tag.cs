@@ -159,7 +159,7 @@ public class Tag : MySqlObject
             // zero.
             int pointSize = (minSize + maxSize) / 2;
             if (maxCount != minCount)
-                pointSize = maxSize + (count * (minSize - maxSize) / (maxCount - minCount));
+                pointSize = maxSize + ((count - minCount) * (minSize - maxSize) / (maxCount - minCount));
             Control lb;
             // With a base URL each tag posts back with its TagID in the query string; otherwise it
             // is plain text.
@@ -198,7 +198,7 @@ public class Tag : MySqlObject
             {
                 int pointSize = (minSize + maxSize) / 2;
                 if (maxCount != minCount)
-                    pointSize = maxSize + (untaggedCount * (minSize - maxSize) / (maxCount - minCount));
+                    pointSize = maxSize + ((untaggedCount - minCount) * (minSize - maxSize) / (maxCount - minCount));
                 Control lb;
                 if (baseUrl != string.Empty)
                 {

@@ -36,6 +36,7 @@ namespace Pelsatec.Tests
             Upload tagged = TestData.AddUpload(publisher, "a.jpg");
             TestData.AddUpload(publisher, "untagged.jpg");
             new Tagging().Save(tagged.UploadID, publisher.UserID, "beach, sky");
+            new Tagging().Save(TestData.AddUpload(publisher, "b.jpg").UploadID, publisher.UserID, "beach");
             Tag beach = new Tag().GetCountedTags(publisher.UserID, "N").First(t => t.TagName == "beach");
             new SubscriptionTag { SubscriptionID = subscription.SubscriptionID, TagID = beach.TagID, IsWanted = true }.DBSave();
 
@@ -49,6 +50,7 @@ namespace Pelsatec.Tests
             Assert.Equal(new[] { "beach", "sky", Tag.UNTAGGED_NAME }, links.Select(l => l.Text));
             Assert.Equal("Photos.aspx?Tag=" + beach.TagID, links[0].PostBackUrl);
             Assert.Equal("Photos.aspx?Tag=0", links[2].PostBackUrl);
+            Assert.Equal(new[] { 24.0, 6.0, 6.0 }, links.Select(l => l.Font.Size.Unit.Value));
             Panel plain = new Panel();
             new Tag().AddTags(publisher.UserID, plain, "", ",");
             Assert.Equal(3, plain.Controls.OfType<Label>().Count());
