@@ -33,6 +33,9 @@ namespace Pelsatec.Tests
         public RenneToRow2() { RegisterIDColumn("ID"); }
         public int ID { get { return (int)GetColumnValue(0); } set { SetColumnValue(value, MethodBase.GetCurrentMethod()); } }
         public string Name { get { return (string)GetColumnValue(""); } set { SetColumnValue(value, MethodBase.GetCurrentMethod()); } }
+        public string Note { get { return (string)GetColumnValue("none"); } set { SetColumnValue(value, (object)null, MethodBase.GetCurrentMethod()); } }
+        public bool Active { get { return (bool)GetColumnValue(true); } set { SetColumnValue(value, (object)null, MethodBase.GetCurrentMethod()); } }
+        public long Size { get { return (long)GetColumnValue(0L); } set { SetColumnValue(value, MethodBase.GetCurrentMethod()); } }
         public RenneToRow2 Find(int id) { return DBFind<RenneToRow2>(id); }
         public RenneToRow2[] FindByName(string name) { return DBFind<RenneToRow2>("WHERE Name = ?n", "", new MySqlParameter("?n", name)); }
     }
@@ -102,6 +105,9 @@ namespace Pelsatec.Tests
             row.DBSave();
             Assert.Equal(1L, row.DBCount(""));
             Assert.Equal("second", ((RenneToKeyedRow)new RenneToKeyedRow { Code = "A1" }.DBMatch()[0]).Name);
+
+            // Only an existing row turns the insert into an update; another failure is reported.
+            Assert.Throws<MySqlException>(() => new RenneToKeyedRow { Code = "B2", Name = new string('x', 300) }.DBSave());
         }
 
         [Fact]
@@ -133,6 +139,26 @@ namespace Pelsatec.Tests
         }
 
         [Fact]
+        public void WithHiddenErrorsAFindStillMakesAMissingTable()
+        {
+            Drop("RenneToRow");
+            FieldInfo hide = typeof(MySqlObject).GetField("hideExceptions", BindingFlags.NonPublic | BindingFlags.Static);
+            var row = new RenneToRow();
+            row.GetConnection(); // reads the settings, which it then keeps
+            hide.SetValue(null, true);
+            try
+            {
+                Assert.Empty(row.DBFind("", ""));
+                row.Execute("DROP TABLE RenneToRow");
+                Assert.Equal(0L, row.DBCount(""));
+            }
+            finally
+            {
+                hide.SetValue(null, false);
+            }
+        }
+
+        [Fact]
         public void MySqlObject2RowInsertsUpdatesFindsCountsAndDeletes()
         {
             Drop("RenneToRow2");
@@ -149,6 +175,19 @@ namespace Pelsatec.Tests
             row.DBDelete();
             Assert.Null(new RenneToRow2().Find(row.ID));
             Assert.Equal(1, row.DBCount(""));
+        }
+
+        [Fact]
+        public void MySqlObject2StoresNullsFalseAndLargeNumbers()
+        {
+            Drop("RenneToRow2");
+            var row = new RenneToRow2 { Name = null, Note = null, Active = false, Size = 5000000000L };
+            row.DBSave();
+            RenneToRow2 found = new RenneToRow2().Find(row.ID);
+            Assert.Equal("", found.Name);
+            Assert.Equal("none", found.Note);
+            Assert.False(found.Active);
+            Assert.Equal(5000000000L, found.Size);
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace renneTo
 
 
                 // Create a new bitmap in which we will draw the mirrored, cropped version of the original image.
-                System.Drawing.Image imgReflection = new System.Drawing.Bitmap(_Image.Width, reflectionHeight);
+                using System.Drawing.Image imgReflection = new System.Drawing.Bitmap(_Image.Width, reflectionHeight);
 
                 // Declare a Graphics variable to draw graphics onto the new bitmap.
                 using (System.Drawing.Graphics graphicsReflection = System.Drawing.Graphics.FromImage(imgReflection))
@@ -73,7 +73,7 @@ namespace renneTo
 
 
                 // Setup a brush to draw a transparency gradient image onto the image
-                System.Drawing.Drawing2D.LinearGradientBrush myBrush = new System.Drawing.Drawing2D.LinearGradientBrush(recPart, System.Drawing.Color.FromArgb(255 - _Reflectivity, _BackgroundColor), _BackgroundColor, 90, false);
+                using System.Drawing.Drawing2D.LinearGradientBrush myBrush = new System.Drawing.Drawing2D.LinearGradientBrush(recPart, System.Drawing.Color.FromArgb(255 - _Reflectivity, _BackgroundColor), _BackgroundColor, 90, false);
                 // The gradient runs downward from alpha 255 - _Reflectivity to fully opaque
                 // background. With _Reflectivity 200, the top of the reflection is covered at
                 // alpha 55 and the bottom becomes solid background.

@@ -629,7 +629,7 @@ namespace renneTo
             foreach (string key in columns)
             {
                 // Exclude On full update if a column isn't used
-                if (setValues[key] != null || columnSet == ColumnSet.All || columnSet == ColumnSet.PrimaryKey)
+                if (setValues[key] != null || columnSet == ColumnSet.All || columnSet == ColumnSet.PrimaryKey || columnSet == ColumnSet.Dependent)
                 {
                     // A value equal to its registered NullValue entry is written as NULL. A key
                     // with no entry compares against null and does not match.
@@ -665,8 +665,8 @@ namespace renneTo
             // it's only slighty slower to remove the dependent if we can spot that there isn't an ID column
             ColumnSet cs;
             // When an ID column is used, the ID is left out so the database can assign it. If no
-            // other column has a value, every non-key column is listed so the INSERT still has
-            // columns.
+            // other column has a value, every non-key column is listed, as NULL, so the INSERT
+            // still has columns.
             if (usesID)
             {
                 cs = ColumnSet.SpecifiedDependent;
@@ -750,7 +750,7 @@ namespace renneTo
                     else
                     {
                         if (hideExceptions)
-                            throw new ApplicationException("Data error.");
+                            throw new ApplicationException("Data error.", mse);
 
                         throw mse;
                     }
@@ -855,12 +855,11 @@ namespace renneTo
                 // we'll either insert or update, or it will be an error.
                 try
                 {
-                    // Any failure of the insert, including a connection error, leads to an update
-                    // attempt. If the update fails too, only the update's exception reaches the
-                    // caller.
+                    // Only a duplicate key (the row already exists) leads to an update; any other
+                    // failure of the insert reaches the caller.
                     DBInsert();
                 }
-                catch
+                catch (Exception e) when ((e as MySqlException ?? e.InnerException as MySqlException)?.Number == 1062)
                 {
                     DBUpdate();
                 }
@@ -1020,10 +1019,10 @@ namespace renneTo
             for (int i = 0; i < row.ItemArray.Length; i++)
             {
                 string key = row.Table.Columns[i].ColumnName;
-                // DBNull columns are left out, so they read back as the getter's default. The
-                // comparison with nullValue is by reference, because both sides are object.
+                // DBNull columns, and values equal to their NullValue entry, are left out, so they
+                // read back as the getter's default.
                 if (row[key] != DBNull.Value)
-                    if (nullValue[key] == null || row[key] != nullValue[key])
+                    if (nullValue[key] == null || !row[key].Equals(nullValue[key]))
                         newht[key] = row[key];
             }
             obj.Build(newht);
@@ -1069,7 +1068,7 @@ namespace renneTo
             {
                 string colname = row.Table.Columns[i].ColumnName;
                 if (row[colname] != DBNull.Value)
-                    if (nullValue[colname] == null || row[colname] != nullValue[colname])
+                    if (nullValue[colname] == null || !row[colname].Equals(nullValue[colname]))
                         newht[colname] = row[colname];
             }
             ob.Build(newht);
@@ -1251,7 +1250,7 @@ namespace renneTo
                 // open connection; return result
                 return DBFindTable(selectStatement.ToString(), sqlParams);
             }
-            catch (MySqlException mse)
+            catch (Exception mse) when (mse is MySqlException || mse.InnerException is MySqlException)
             {
                 // repair table
                 if (RepairTable())
@@ -1329,9 +1328,10 @@ namespace renneTo
                 }
                 catch (MySqlException mse)
                 {
-                    // Only MySqlException is mapped. Other errors propagate unchanged.
+                    // Only MySqlException is mapped, and kept as the inner exception so that the
+                    // callers above still repair the table. Other errors propagate unchanged.
                     if (hideExceptions)
-                        throw new ApplicationException("Data error.");
+                        throw new ApplicationException("Data error.", mse);
 
                     throw mse;
                 }
@@ -1538,7 +1538,7 @@ namespace renneTo
             {
                 return DBSelectScalar(stmt, sqlParams);
             }
-            catch (MySqlException mse)
+            catch (Exception mse) when (mse is MySqlException || mse.InnerException is MySqlException)
             {
                 if (RepairTable())
                 {
@@ -1584,7 +1584,7 @@ namespace renneTo
                 catch (MySqlException mse)
                 {
                     if (hideExceptions)
-                        throw new ApplicationException("Data error.");
+                        throw new ApplicationException("Data error.", mse);
 
                     throw mse;
                 }

@@ -180,7 +180,7 @@ namespace renneTo
             if (method.IsSpecialName && method.Name.StartsWith("set_"))
             {
                 string columnName = method.Name.Substring("set_".Length);
-                DebugLog.CreateEntry("Setting " + columnName + " to " + v.ToString());
+                DebugLog.CreateEntry("Setting " + columnName + " to " + v);
                 PropertyInfo property = GetType().GetProperty(columnName, BindingFlags.Instance | BindingFlags.Public);
                 if (property != null)
                 {
@@ -217,8 +217,7 @@ namespace renneTo
         }
 
         /// <summary>
-        /// As the other overload, but a value equal by reference to nullValue is stored as DBNull.
-        /// Because == on object compares references, boxed value types never match here.
+        /// As the other overload, but a value equal to nullValue is stored as DBNull.
         /// </summary>
         protected void SetColumnValue(object v, object nullValue, params MethodBase[] methods)
         {
@@ -237,16 +236,16 @@ namespace renneTo
             if (method.IsSpecialName && method.Name.StartsWith("set_"))
             {
                 string columnName = method.Name.Substring("set_".Length);
-                DebugLog.CreateEntry("Setting " + columnName + " to " + v.ToString());
+                DebugLog.CreateEntry("Setting " + columnName + " to " + v);
                 PropertyInfo property = GetType().GetProperty(columnName, BindingFlags.Instance | BindingFlags.Public);
                 if (property != null)
                 {
-                    if (v == nullValue)
+                    if (Equals(v, nullValue))
                     {
                         DebugLog.CreateEntry("Setting null value");
                         setValues[columnName] = System.DBNull.Value;
                     }
-                    else if (property.PropertyType.Name.ToLower().StartsWith("bool") && (v is System.Boolean || v is System.Boolean))
+                    else if (property.PropertyType.Name.ToLower().StartsWith("bool") && !(v is System.Boolean) && !(v is System.Boolean))
                     {
                         DebugLog.CreateEntry("Setting bool");
                         setValues[columnName] = (v.ToString() != "0");
@@ -383,10 +382,9 @@ namespace renneTo
         private List<string> GetColumnNames(ColumnSet columnSet)
         {
             DebugLog.CreateEntry("Getting column names: " + columnSet.ToString());
-            // This loop calls ToString on each stored value and so throws on a null entry.
             foreach (string cname in setValues.Keys)
             {
-                DebugLog.CreateEntry("Value set for '" + cname + "': " + setValues[cname].ToString());
+                DebugLog.CreateEntry("Value set for '" + cname + "': " + setValues[cname]);
             }
 
             List<string> list = new List<string>();
@@ -507,8 +505,8 @@ namespace renneTo
 
         /// <summary>
         /// For All and PrimaryKey every column gets a parameter, even when unset; other sets
-        /// include only columns that have a value. A value equal to the column's registered null
-        /// value is sent as DBNull.
+        /// include only columns that were set, a null among them. A value equal to the column's
+        /// registered null value is sent as DBNull.
         /// </summary>
         protected List<MySqlParameter> Parameters(ColumnSet columnSet)
         {
@@ -516,7 +514,7 @@ namespace renneTo
 
             foreach (string columnName in GetColumnNames(columnSet))
             {
-                if (setValues[columnName] != null || columnSet == ColumnSet.All || columnSet == ColumnSet.PrimaryKey)
+                if (setValues.ContainsKey(columnName) || columnSet == ColumnSet.All || columnSet == ColumnSet.PrimaryKey)
                 {
                     if (setValues[columnName] != null && setValues[columnName].Equals(nullValue[columnName]))
                     {
@@ -562,7 +560,7 @@ namespace renneTo
             MySqlCommand cmd = new MySqlCommand(sb.ToString(), conn);
             foreach (MySqlParameter param in Parameters(colSet))
             {
-                DebugLog.CreateEntry("With Param " + param.ParameterName + ": " + param.Value.ToString());
+                DebugLog.CreateEntry("With Param " + param.ParameterName + ": " + param.Value);
                 cmd.Parameters.Add(param);
             }
 
@@ -1331,7 +1329,7 @@ namespace renneTo
                                     type = "int";
                                     break;
                                 case "Int64":
-                                    type = "int";
+                                    type = "bigint";
                                     break;
                                 case "Single":
                                     type = "float";
@@ -1371,9 +1369,7 @@ namespace renneTo
                             cmd.CommandText = "SELECT column_type FROM information_schema.columns WHERE table_schema=?schemaName and table_name=?tableName and column_name=?columnName";
                             string typeInDB = (string)cmd.ExecuteScalar();
                             // Only the base type before "(" is compared, so a varchar(100) column
-                            // counts as matching varchar(255) and is left alone. Int64 maps to
-                            // "int", so a bigint column fails this prefix test and is changed to
-                            // int.
+                            // counts as matching varchar(255) and is left alone.
                             if (!typeInDB.StartsWith(type.Split("(".ToCharArray())[0]))
                             {
                                 cmd.CommandText = "ALTER TABLE " + TableName + " CHANGE COLUMN " + pi.Name + " " + pi.Name + " " + type;
