@@ -42,7 +42,7 @@ using System.Collections.Generic;
         }
         public decimal Amount2
         {
-            get { return (decimal)GetProperty(0); }
+            get { return (decimal)GetProperty(0m); }
             set { SetProperty(value); }
         }
 
@@ -54,7 +54,7 @@ using System.Collections.Generic;
         }
         public decimal Amount3
         {
-            get { return (decimal)GetProperty(0); }
+            get { return (decimal)GetProperty(0m); }
             set { SetProperty(value); }
         }
 

@@ -546,11 +546,11 @@ public class PelsatecUser : MySqlObject
     else
     {
       body = "This message is brought to you from Pelsatec.example.  \n\n";
-      if (connectUsers)
+      if (connectUsers && _invitedByUser != null)
       {
         body += _invitedByUser.PublicName + " has invited you to join Pelsatec.example so you can share photos with them and with other friends and family.  ";
       }
-      else
+      else if (_invitedByUser != null)
       {
         body += _invitedByUser.PublicName + " has invited you to join Pelsatec.example so you can share photos with friends and family.  ";
       }
@@ -564,7 +564,7 @@ public class PelsatecUser : MySqlObject
       "2. Go to: http://www.pelsatec.example/ResetPassword.aspx?Type=new&ID=" + userObj.ResetPasswordCode.ToString() +
       "\n\nand follow the instructions on that page to set your password.";
 
-    SendAccountCreationEmail(userObj, subject, body, _invitedByUser.EmailAddress);
+    SendAccountCreationEmail(userObj, subject, body, _invitedByUser?.EmailAddress);
 
     return userObj;
   }

@@ -44,7 +44,7 @@ public class Photo
 
 	public System.Web.UI.Control GetImageButton(string Url, string toolTipPrefix)
 	{
-		return this.ToUpload(true).GetImageButton(Url, toolTipPrefix);
+		return this.ToUpload(true)?.GetImageButton(Url, toolTipPrefix);
 	}
 
 	/// <summary>

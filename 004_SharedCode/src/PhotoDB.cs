@@ -11,6 +11,8 @@ using System.Web.Configuration;
 public class PhotoDB
 {
     private string connectionString;
+    // One generator for every draw: generators made within the same clock tick repeat their choices.
+    private static readonly Random random = new Random();
     public string ConnectionString
     {
         get { return connectionString; }
@@ -39,7 +41,9 @@ public class PhotoDB
         List<Upload> list = new List<Upload>();
         foreach (Download currentDownload in new Download(connectionString).GetCurrentDownloads(subscriberID, 1))
         {
-            list.Add(uploadDBer.Find(currentDownload.PublisherID, currentDownload.Filename));
+            Upload found = uploadDBer.Find(currentDownload.PublisherID, currentDownload.Filename);
+            if (found != null)
+                list.Add(found);
         }
 
         return list.ToArray();
@@ -53,8 +57,9 @@ public class PhotoDB
         List<Upload> list = new List<Upload>();
         foreach (Download currentDownload in new Download(connectionString).GetCurrentDownloads(subscriberID, daysIgo))
         {
-            if (list.Count < limit)
-                list.Add(uploadDBer.Find(currentDownload.PublisherID, currentDownload.Filename));
+            Upload found = uploadDBer.Find(currentDownload.PublisherID, currentDownload.Filename);
+            if (list.Count < limit && found != null)
+                list.Add(found);
         }
 
         return list.ToArray();
@@ -254,11 +259,9 @@ public class PhotoDB
                             filename = null;
                     }
 
-                    // FindByID runs even when the filename was just rejected as a duplicate, so an
-                    // advertiser pick can still take one of the advertiser slots.
                     PelsatecUser findPublisher = new PelsatecUser(connectionString).FindByID(setToUse.PublisherID);
-                    // enforce no more than ttlAdv == advertisers 
-                    if (findPublisher.UserType == 2)
+                    // enforce no more than ttlAdv == advertisers; a rejected duplicate takes no slot
+                    if (filename != null && findPublisher.UserType == 2)
                     {
                         // currentAdvCount has the current total, we want to check this filename before the move
                         if (currentAdvCount < ttlAdv)
@@ -606,10 +609,8 @@ public class PhotoDB
 
         if (fileNameList.Count > 0)
         {
-            // A new Random per call is seeded from the clock. Calls made in quick succession can
-            // repeat the same choices.
-            Random rand = new Random();
-            return fileNameList[rand.Next(fileNameList.Count)];
+            lock (random)
+                return fileNameList[random.Next(fileNameList.Count)];
         }
         return null;
     }
@@ -705,8 +706,8 @@ public class PhotoDB
 
             if (fileNameList.Count > 0)
             {
-                Random rand = new Random();
-                return fileNameList[rand.Next(fileNameList.Count)];
+                lock (random)
+                    return fileNameList[random.Next(fileNameList.Count)];
             }
             return null;
         }

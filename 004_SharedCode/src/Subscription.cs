@@ -201,15 +201,13 @@ public class Subscription : MySqlObject
 				conn.RandomSample2 = string.Empty;
 				// Get a random sample of 2 from the other user photos
 				Random rn = new Random();
-				// The guard is > 1, so with exactly one photo no sample is taken; with two photos
-				// only RandomSample1 is filled, because one photo remains after the first pick.
-				if (otherUserPhotos.Count > 1)
+				if (otherUserPhotos.Count > 0)
 				{
 					int randomIndex = rn.Next(otherUserPhotos.Count);
 					conn.RandomSample1 = otherUserPhotos[randomIndex].ThumbnailURL;
 					otherUserPhotos.RemoveAt(randomIndex);
 				}
-				if (otherUserPhotos.Count > 1)
+				if (otherUserPhotos.Count > 0)
 				{
 					int randomIndex = rn.Next(otherUserPhotos.Count);
 					conn.RandomSample2 = otherUserPhotos[randomIndex].ThumbnailURL;

@@ -304,16 +304,14 @@ public class Upload : MySqlObject
             {
                 try
                 {
-                    System.Drawing.Image origImage = System.Drawing.Image.FromFile(System.IO.Path.GetFullPath(FilePath));
+                    using System.Drawing.Image origImage = System.Drawing.Image.FromFile(System.IO.Path.GetFullPath(FilePath));
                     // The aspect ratio is kept. For example, a 1600x1200 image with
                     // ThumbnailHeight 100 gives ratio 1.333 and a width of 133.
                     double ratio = ((double)origImage.Width) / origImage.Height;
                     int newHeight = int.Parse(System.Web.Configuration.WebConfigurationManager.AppSettings["ThumbnailHeight"]);
                     int newWidth = (int)(newHeight * ratio);
-                    System.Drawing.Image thumbnail = origImage.GetThumbnailImage(newWidth, newHeight, null, System.IntPtr.Zero);
+                    using System.Drawing.Image thumbnail = origImage.GetThumbnailImage(newWidth, newHeight, null, System.IntPtr.Zero);
                     thumbnail.Save(System.IO.Path.GetFullPath(path));
-                    thumbnail.Dispose();
-                    origImage.Dispose();
                 }
                 catch { }
             }
@@ -443,9 +441,10 @@ public class Upload : MySqlObject
             {
                 img1 = System.Drawing.Image.FromStream(fs);
 
-                // Get the image's bytes - not exact science, but good enough
+                // Get the image's bytes - not exact science, but good enough. The image needs its
+                // stream until the bitmap is made from it.
+                using System.Drawing.Bitmap b = new System.Drawing.Bitmap(img1);
                 fs.Close();
-                System.Drawing.Bitmap b = new System.Drawing.Bitmap(img1);
                 // One byte per pixel. For example a 1000x800 image gives 800,000 bytes, and
                 // GetPixel is called that many times.
                 byte[] bytes = new byte[b.Height * b.Width];
@@ -493,8 +492,7 @@ public class Upload : MySqlObject
     /// <param name="limit">The maximum number of Upload objects to return.</param>
     public IEnumerable<Upload> DBFindRandomFrom(PelsatecUser user, int limit)
     {
-        // Unlike the other queries, this one does not filter out blocked uploads.
-        string whereClause = "WHERE UserID = ?userID";
+        string whereClause = "WHERE UserID = ?userID AND (Blocked is NULL OR !Blocked)";
         string orderByClause = " ";
         MySqlParameter[] parms = new MySqlParameter[1];
         parms[0] = new MySqlParameter("?userID", user.UserID);

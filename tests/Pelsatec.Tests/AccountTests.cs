@@ -48,6 +48,10 @@ namespace Pelsatec.Tests
             string mail = TestData.MailTo("bob@example.org");
             Assert.Contains("From: ann@example.org", mail);
             Assert.Contains("Subject: Let's share photos through Pelsatec.example", mail);
+
+            // Nobody to name as the inviter: the invitation still goes out, from the default sender.
+            PelsatecUser.InviteNewUser("carl@example.org", null, true, null, null);
+            Assert.Contains("From: MyAccount@pelsatec.example", TestData.MailTo("carl@example.org"));
         }
 
         [Fact]

@@ -126,6 +126,7 @@ namespace Pelsatec.Tests
             item.DBSave();
             Item loadedItem = new Item().DBFind(item.ID);
             Assert.Equal(19.99m, loadedItem.Amount2);
+            Assert.Equal(0m, loadedItem.Amount3);
             Assert.True(loadedItem.Current);
             new Capability { Name = "Upload", UserType = 1 }.DBSave();
             Capability capability = new Capability().DBFind("WHERE Name = 'Upload'", "").Single();

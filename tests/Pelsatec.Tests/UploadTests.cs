@@ -56,6 +56,7 @@ namespace Pelsatec.Tests
             Photo fromSet = new Photo { Filename = user.UserID + "\\" + upload.Filename };
             Assert.Equal(found.UploadID, fromSet.ToUpload(true).UploadID);
             Assert.Null(new Photo { Filename = "no-folder.jpg" }.ToUpload(true));
+            Assert.Null(new Photo { Filename = "no-folder.jpg" }.GetImageButton("Photo.aspx", ""));
         }
 
         [Fact]
@@ -94,6 +95,7 @@ namespace Pelsatec.Tests
             Assert.Equal(0, new Download().DBCount(""));
             Assert.Null(new Upload().Find(user.UserID, upload.Filename));
             Assert.True(new Upload().SomeAreBlocked(user.UserID));
+            Assert.Empty(new Upload().DBFindRandomFrom(user, 2));
         }
 
         [Fact]

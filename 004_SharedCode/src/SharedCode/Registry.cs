@@ -66,6 +66,8 @@ namespace SharedCode
 				if (rkVendor == null) { rkVendor = rkCompany.CreateSubKey(companyName); }
 				RegistryKey rkApp = rkVendor.OpenSubKey(applicationName, true);
 				if (rkApp == null) { rkApp = rkVendor.CreateSubKey(applicationName); }
+				rkVendor.Close();
+				rkCompany.Close();
 				return rkApp;
 			}
 			catch (Exception ex)
