@@ -103,7 +103,6 @@ namespace Pelsatec
                         // ... download anything that's missing from the folder
                         DownloadFiles(manifest, pelsatecService, encryptedKey, NowPlayingFolder, doNow);
 
-                        SyncPhotoFrame();
                         UploadFiles(manifest, pelsatecService, encryptedKey, NowPlayingFolder);
 
                         int waitForDownloads = 600;
@@ -121,6 +120,7 @@ namespace Pelsatec
                             Thread.Sleep(100);
                             waitForDownloads--;
                         }
+                        SyncPhotoFrame();
 
                         if (manifest != null)
                         {
@@ -340,15 +340,16 @@ namespace Pelsatec
 		private void DownloadMissingFiles(Service_4_00 pelsatecService, String encryptedKey, SvcMsg_Manifest_4 manifest, string NowPlayingFolder)
 		{
             downloadsRequested = new List<string>();
+            pelsatecService.ServePhotoCompleted += new ServePhotoCompletedEventHandler(pelsatecService_ServePhotoCompleted);
             foreach (PelsatecWeb4.Photo thePhoto in manifest.PhotosIHave)
 			{
                 if (!File.Exists(NowPlayingFolder + "\\" + thePhoto.Filename))
                 {
-                    downloadsRequested.Add(thePhoto.Filename);
+                    lock (downloadsRequested)
+                        downloadsRequested.Add(thePhoto.Filename);
 					
 					SetText(txtStatus, "Requesting " + thePhoto.Filename);
 					WriteToLog("Requesting " + thePhoto.Filename);
-                    pelsatecService.ServePhotoCompleted += new ServePhotoCompletedEventHandler(pelsatecService_ServePhotoCompleted);
                     pelsatecService.ServePhotoAsync(encryptedKey, thePhoto.Filename, thePhoto);
                     Thread.Sleep(0);
                 }
@@ -383,21 +384,13 @@ namespace Pelsatec
                         WriteToLog("Downloaded " + photoRecord.Filename);
                     }
 
-                    if (downloadsRequested != null)
-                    {
-                        if (downloadsRequested.Contains(photoRecord.Filename))
-                        {
-                            downloadsRequested.Remove(photoRecord.Filename);
-                        }
-                    }
-
                     if (PhotoFrame_Support)
                     {
                         string pfsFolder = NowPlayingFolder + @"\..\PhotoFrameStaging";
                         string ppfFolder = NowPlayingFolder + @"\..\Photo Frame Staging";
                         if (Directory.Exists(pfsFolder) && !Directory.Exists(ppfFolder))
                         {
-                            File.Move(pfsFolder + ".dir", ppfFolder + ".dir");
+                            Directory.Move(pfsFolder, ppfFolder);
                         }
                         if (!Directory.Exists(ppfFolder))
                         {
@@ -408,6 +401,17 @@ namespace Pelsatec
                         if (!File.Exists(ppfFolder + "\\" + photoRecord.Filename.Replace("\\", "_")))
                         {
                             File.Copy(NowPlayingFolder + "\\" + photoRecord.Filename, ppfFolder + "\\" + photoRecord.Filename.Replace("\\", "_"));
+                        }
+                    }
+
+                    if (downloadsRequested != null)
+                    {
+                        lock (downloadsRequested)
+                        {
+                            if (downloadsRequested.Contains(photoRecord.Filename))
+                            {
+                                downloadsRequested.Remove(photoRecord.Filename);
+                            }
                         }
                     }
                 }
@@ -584,6 +588,11 @@ namespace Pelsatec
                 if (extensions.Contains(extLower))
                 {
                     string hash = GetNewHash(filePath);
+                    if (hash == String.Empty)
+                    {
+                        WriteToLog(filePath + " is not a readable picture");
+                        continue;
+                    }
                     int index;
                     if ((index = FirstIndex(onServer, hash, filePath)) >= 0)
                     {
@@ -651,9 +660,9 @@ namespace Pelsatec
                 {
                     using (var myImage = System.Drawing.Image.FromStream(fs))
                     {
-                        fs.Close();
                         using (var myBitmap = new Bitmap(myImage))
                         {
+                            fs.Close();
                             var sample = new byte[(1 + (myBitmap.Height - 1) / 32) * (1 + (myBitmap.Width - 1) / 32)];
                             int index = 0;
                             for (int y = 0; y < myBitmap.Height; y += 32)
@@ -687,9 +696,9 @@ namespace Pelsatec
                 {
                     using (var myImage = System.Drawing.Image.FromStream(fs))
                     {
-                        fs.Close();
                         using (var myBitmap = new Bitmap(myImage))
                         {
+                            fs.Close();
                             var sample = new byte[(myBitmap.Height) * (myBitmap.Width)];
                             int index = 0;
                             for (int y = 0; y < myBitmap.Height; y++)

@@ -200,24 +200,18 @@ namespace Pelsatec.ScreenSaver.Tests
             string frame = Folder("Frame");
             registry.SetKey("PhotoFrame_Location", frame);
 
-            // Nothing is staged before the first sync; the photos it receives are staged for the
-            // frame, and the next sync copies them to it.
-            Assert.Equal("Pelsatec Sync is finished.", Sync());
-            Assert.Equal("", registry.GetKey("PreviousError"));
-            string staging = Path.Combine(root, "Photo Frame Staging");
-            Func<Upload, bool> isStaged = u =>
+            // The photos that a sync receives are staged for the frame and copied to it once
+            // they are all in; the next sync, with nothing staged, keeps what the frame has.
+            for (int run = 0; run < 2; run++)
             {
-                FileInfo staged = new FileInfo(Path.Combine(staging, u.UserID + "_" + u.Filename));
-                return staged.Exists && staged.Length == new FileInfo(NowPlaying(u.UserID + "/" + u.Filename)).Length;
-            };
-            for (int wait = 0; wait < 100 && !uploads.All(isStaged); wait++)
-                Thread.Sleep(100);
-            Sync();
-
-            string[] onFrame = Directory.GetFiles(frame).Select(Path.GetFileName).ToArray();
-            Assert.Equal(2, onFrame.Length);
-            Assert.All(onFrame, name => Assert.Contains(name, uploads.Select(u => u.UserID + "_" + u.Filename)));
-            Assert.Empty(Directory.GetFiles(staging));
+                Assert.Equal("Pelsatec Sync is finished.", Sync());
+                Assert.Equal("", registry.GetKey("PreviousError"));
+                string[] onFrame = Directory.GetFiles(frame).Select(Path.GetFileName).ToArray();
+                Assert.Equal(2, onFrame.Length);
+                Assert.All(onFrame, name => Assert.Contains(name, uploads.Select(u => u.UserID + "_" + u.Filename)));
+                Assert.All(onFrame, name => Assert.Equal(new FileInfo(NowPlaying(name.Replace('_', '/'))).Length, new FileInfo(Path.Combine(frame, name)).Length));
+                Assert.Empty(Directory.GetFiles(Path.Combine(root, "Photo Frame Staging")));
+            }
         }
 
         private static void WriteInstaller(string path)
