@@ -84,6 +84,8 @@ public class Registry
                 applicationKey = companyKey.CreateSubKey(applicationName);
             }
 
+            companyKey.Close();
+            softwareKey.Close();
             return applicationKey;
         }
         catch (Exception error)
