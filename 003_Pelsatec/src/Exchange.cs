@@ -374,10 +374,12 @@ namespace Pelsatec
 
                     if (!File.Exists(NowPlayingFolder + "\\" + photoRecord.Filename))
                     {
+                        // A failed download throws here, before an empty file is left in its place.
+                        byte[] photo = e.Result.Photo;
                         using (FileStream fileStream = File.Create(NowPlayingFolder + "\\" + photoRecord.Filename))
                         {
 
-                            fileStream.Write(e.Result.Photo, 0, e.Result.Photo.Length);
+                            fileStream.Write(photo, 0, photo.Length);
                             fileStream.Close();
                         }
                         SetText(txtStatus, "... received " + photoRecord.Filename);

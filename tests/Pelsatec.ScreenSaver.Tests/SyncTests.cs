@@ -115,15 +115,19 @@ namespace Pelsatec.ScreenSaver.Tests
         {
             Upload first = Publish(help, "first");
             Upload second = Publish(help, "second");
+            Upload lost = Publish(help, "lost");
+            File.Delete(Path.Combine(TestData.Root, ".testdata", "service", "uploads", help.UserID.ToString(), lost.Filename));
 
             Assert.Equal("Pelsatec Sync is finished.", Sync());
 
             PelsatecUser user = new PelsatecUser().Find(account);
             Assert.Equal("SS User", user.Status);
             Assert.Equal(4.11, user.SSVersion);
-            Assert.Equal(new[] { Local(first), Local(second) }, Photoset());
+            Assert.Equal(new[] { Local(first), Local(lost), Local(second) }, Photoset());
             Assert.True(File.Exists(NowPlaying(help.UserID + "/" + first.Filename)));
             Assert.True(File.Exists(NowPlaying(help.UserID + "/" + second.Filename)));
+            // The server could not serve this one: no empty file stands in for it.
+            Assert.False(File.Exists(NowPlaying(help.UserID + "/" + lost.Filename)));
             Assert.Equal("", registry.GetKey("PreviousError"));
             Assert.NotEqual("", registry.GetKey("LastUpdate"));
         }
