@@ -57,9 +57,12 @@ public class PhotoDB
         List<Upload> list = new List<Upload>();
         foreach (Download currentDownload in new Download(connectionString).GetCurrentDownloads(subscriberID, daysIgo))
         {
-            Upload found = uploadDBer.Find(currentDownload.PublisherID, currentDownload.Filename);
-            if (list.Count < limit && found != null)
-                list.Add(found);
+            if (list.Count < limit)
+            {
+                Upload found = uploadDBer.Find(currentDownload.PublisherID, currentDownload.Filename);
+                if (found != null)
+                    list.Add(found);
+            }
         }
 
         return list.ToArray();
