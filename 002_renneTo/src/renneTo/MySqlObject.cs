@@ -384,7 +384,7 @@ namespace renneTo
             {
                 // MySQL bit columns come back as ulong. Any non-zero value reads as true. Any
                 // other stored type makes the unboxing cast throw.
-                if (setValues[propertyName] is Boolean || setValues[propertyName] is Boolean)
+                if (setValues[propertyName] is Boolean)
                     return setValues[propertyName];
                 else
                     return ((ulong)setValues[propertyName] == ((ulong)0) ? false : true);

@@ -186,7 +186,7 @@ namespace renneTo
                 {
                     // Non-bool values for a bool property are stored as false only when their text
                     // is "0", so 1, "1" and "true" all become true.
-                    if (property.PropertyType.Name.ToLower().StartsWith("bool") && !(v is System.Boolean) && !(v is System.Boolean))
+                    if (property.PropertyType.Name.ToLower().StartsWith("bool") && !(v is System.Boolean))
                     {
                         DebugLog.CreateEntry("Setting bool value");
                         setValues[columnName] = (v.ToString() != "0");
@@ -245,7 +245,7 @@ namespace renneTo
                         DebugLog.CreateEntry("Setting null value");
                         setValues[columnName] = System.DBNull.Value;
                     }
-                    else if (property.PropertyType.Name.ToLower().StartsWith("bool") && !(v is System.Boolean) && !(v is System.Boolean))
+                    else if (property.PropertyType.Name.ToLower().StartsWith("bool") && !(v is System.Boolean))
                     {
                         DebugLog.CreateEntry("Setting bool");
                         setValues[columnName] = (v.ToString() != "0");
@@ -293,9 +293,9 @@ namespace renneTo
                         {
                             if (property.PropertyType.Name.ToLower().StartsWith("bool"))
                             {
-                                if (setValues[columnName] is System.Boolean || setValues[columnName] is System.Boolean)
+                                if (setValues[columnName] is System.Boolean)
                                 {
-                                    return (System.Boolean)(setValues[columnName]);
+                                    return setValues[columnName];
                                 }
                                 return (setValues[columnName].ToString() != "0");
                             }
@@ -1276,7 +1276,7 @@ namespace renneTo
         /// </summary>
         private bool RepairTable()
         {
-            bool brudt = false;
+            bool changed = false;
             MySqlConnection conn = GetConnection();
             MySqlCommand cmd = new MySqlCommand();
             cmd.Connection = conn;
@@ -1299,7 +1299,7 @@ namespace renneTo
                     // pass below drops it again.
                     cmd.CommandText = "CREATE TABLE " + TableName + " (MySqlObject2 int)";
                     cmd.ExecuteNonQuery();
-                    brudt = true;
+                    changed = true;
                 }
 
                 List<string> props = new List<string>();
@@ -1362,7 +1362,7 @@ namespace renneTo
                                 cmd.CommandText += " NOT NULL PRIMARY KEY auto_increment";
                             }
                             cmd.ExecuteNonQuery();
-                            brudt = true;
+                            changed = true;
                         }
                         else
                         {
@@ -1389,7 +1389,7 @@ namespace renneTo
                                     cmd.CommandText = origSql;
                                     cmd.ExecuteNonQuery();
                                 }
-                                brudt = true;
+                                changed = true;
                             }
                         }
                     }
@@ -1413,7 +1413,7 @@ namespace renneTo
                 {
                     cmd.CommandText = "ALTER TABLE " + TableName + " DROP COLUMN " + extraCol;
                     cmd.ExecuteNonQuery();
-                    brudt = true;
+                    changed = true;
                 }
 
                 // Applies only to composite keys; with an ID column the key was set when that
@@ -1449,7 +1449,7 @@ namespace renneTo
             {
                 conn.Close();
             }
-            return brudt;
+            return changed;
         }
 
         #endregion
