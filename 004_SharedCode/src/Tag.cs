@@ -90,8 +90,8 @@ public class Tag : MySqlObject
     {
         // The count query inner-joins Tagging, so a tag with no links never comes back and this
         // zero test cannot match it.
-        Tag[] taggs = GetCountedTags(userID,"TagCount");
-        foreach (Tag t in taggs)
+        Tag[] tags = GetCountedTags(userID,"TagCount");
+        foreach (Tag t in tags)
         {
             if ((long)t.GetAdditionalColumn("TagCount", (long)0) == 0)
                 t.DBDelete();
@@ -149,9 +149,8 @@ public class Tag : MySqlObject
             if (count > maxCount)
                 maxCount = count;
         }
-        int minSize = 24;
-        // Named the other way round: size runs from 6 up toward 24 as count grows.
-        int maxSize = 6;
+        int maxSize = 24;
+        int minSize = 6;
         foreach (Tag tag in tags)
         {
             int count = (int)(long)tag.GetAdditionalColumn("TagCount", 0);
@@ -159,32 +158,32 @@ public class Tag : MySqlObject
             // zero.
             int pointSize = (minSize + maxSize) / 2;
             if (maxCount != minCount)
-                pointSize = maxSize + ((count - minCount) * (minSize - maxSize) / (maxCount - minCount));
+                pointSize = minSize + ((count - minCount) * (maxSize - minSize) / (maxCount - minCount));
             Control lb;
             // With a base URL each tag posts back with its TagID in the query string; otherwise it
             // is plain text.
             if (baseUrl != string.Empty)
             {
-                LinkButton laLB;
-                lb = laLB = new LinkButton();
-                laLB.Text = tag.TagName;
-                laLB.PostBackUrl = baseUrl + "?Tag=" + tag.TagID;
-                laLB.Font.Size = FontUnit.Point(pointSize);
-                laLB.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
-                laLB.Font.Underline = false;
-                laLB.ForeColor = Color.Gray;
-                laLB.ID = "lnkTag" + tag.TagID;
+                LinkButton linkButton;
+                lb = linkButton = new LinkButton();
+                linkButton.Text = tag.TagName;
+                linkButton.PostBackUrl = baseUrl + "?Tag=" + tag.TagID;
+                linkButton.Font.Size = FontUnit.Point(pointSize);
+                linkButton.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
+                linkButton.Font.Underline = false;
+                linkButton.ForeColor = Color.Gray;
+                linkButton.ID = "lnkTag" + tag.TagID;
             }
             else
             {
-                Label laLB;
-                lb = laLB = new Label();
-                laLB.Text = tag.TagName;
-                laLB.Font.Size = FontUnit.Point(pointSize);
-                laLB.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
-                laLB.Font.Underline = false;
-                laLB.ForeColor = Color.Gray;
-                laLB.ID = "lblTag" + tag.TagID;
+                Label label;
+                lb = label = new Label();
+                label.Text = tag.TagName;
+                label.Font.Size = FontUnit.Point(pointSize);
+                label.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
+                label.Font.Underline = false;
+                label.ForeColor = Color.Gray;
+                label.ID = "lblTag" + tag.TagID;
             }
             tagControlContainer.Controls.Add(lb);
             tagControlContainer.Controls.Add(new LiteralControl(separator + "&nbsp;"));
@@ -198,30 +197,30 @@ public class Tag : MySqlObject
             {
                 int pointSize = (minSize + maxSize) / 2;
                 if (maxCount != minCount)
-                    pointSize = maxSize + ((untaggedCount - minCount) * (minSize - maxSize) / (maxCount - minCount));
+                    pointSize = minSize + ((untaggedCount - minCount) * (maxSize - minSize) / (maxCount - minCount));
                 Control lb;
                 if (baseUrl != string.Empty)
                 {
-                    LinkButton laLB;
-                    lb = laLB = new LinkButton();
-                    laLB.Text = UNTAGGED_NAME;
-                    laLB.PostBackUrl = baseUrl + "?Tag=" + UNTAGGED_ID;
-                    laLB.Font.Size = FontUnit.Point(pointSize);
-                    laLB.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
-                    laLB.Font.Underline = false;
-                    laLB.ForeColor = Color.Gray;
-                    laLB.ID = "lnkTag" + UNTAGGED_ID;
+                    LinkButton linkButton;
+                    lb = linkButton = new LinkButton();
+                    linkButton.Text = UNTAGGED_NAME;
+                    linkButton.PostBackUrl = baseUrl + "?Tag=" + UNTAGGED_ID;
+                    linkButton.Font.Size = FontUnit.Point(pointSize);
+                    linkButton.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
+                    linkButton.Font.Underline = false;
+                    linkButton.ForeColor = Color.Gray;
+                    linkButton.ID = "lnkTag" + UNTAGGED_ID;
                 }
                 else
                 {
-                    Label laLB;
-                    lb= laLB = new Label();
-                    laLB.Text = UNTAGGED_NAME;
-                    laLB.Font.Size = FontUnit.Point(pointSize);
-                    laLB.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
-                    laLB.Font.Underline = false;
-                    laLB.ForeColor = Color.Gray;
-                    laLB.ID = "lblTag" + UNTAGGED_ID;
+                    Label label;
+                    lb= label = new Label();
+                    label.Text = UNTAGGED_NAME;
+                    label.Font.Size = FontUnit.Point(pointSize);
+                    label.Font.Names = new string[] { "Comic Sans MS", "Courier New", "Times New Roman" };
+                    label.Font.Underline = false;
+                    label.ForeColor = Color.Gray;
+                    label.ID = "lblTag" + UNTAGGED_ID;
                 }
                 tagControlContainer.Controls.Add(lb);
             }
