@@ -7,8 +7,8 @@ public class Conn
     private string otherUserName;
     private int otherUserID;
     private int otherUserPhotoCount;
-    private string ransomSample1;
-    private string ransomSample2;
+    private string randomSample1;
+    private string randomSample2;
     private Subscription receiving;
     private Subscription sending;
 
@@ -85,22 +85,22 @@ public class Conn
     {
         get
         {
-            return ransomSample1;
+            return randomSample1;
         }
         set
         {
-            ransomSample1 = value;
+            randomSample1 = value;
         }
     }
     public string RandomSample2
     {
         get
         {
-            return ransomSample2;
+            return randomSample2;
         }
         set
         {
-            ransomSample2 = value;
+            randomSample2 = value;
         }
     }
 

@@ -689,12 +689,12 @@ public class PelsatecUser : MySqlObject
   {
     MySqlConnection conn = GetConnection();
 
-    MySqlCommand sqlCommmand = new MySqlCommand("SELECT MAX(SSVersion) FROM User", conn);
+    MySqlCommand sqlCommand = new MySqlCommand("SELECT MAX(SSVersion) FROM User", conn);
 
     try
     {
       conn.Open();
-      double maxVer = (double)(sqlCommmand.ExecuteScalar());
+      double maxVer = (double)(sqlCommand.ExecuteScalar());
       return maxVer;
     }
     catch (Exception e)
@@ -798,15 +798,15 @@ public class PelsatecUser : MySqlObject
 
     MySqlConnection conn = GetConnection();
 
-    MySqlCommand sqlCommmand = new MySqlCommand(selectStr, conn);
+    MySqlCommand sqlCommand = new MySqlCommand(selectStr, conn);
 
-    sqlCommmand.Parameters.Add(new MySqlParameter("?onDate", onDate));
-    sqlCommmand.Parameters.Add(new MySqlParameter("?usrType", acctType));
+    sqlCommand.Parameters.Add(new MySqlParameter("?onDate", onDate));
+    sqlCommand.Parameters.Add(new MySqlParameter("?usrType", acctType));
 
     try
     {
       conn.Open();
-      MySqlDataReader dReader = sqlCommmand.ExecuteReader();
+      MySqlDataReader dReader = sqlCommand.ExecuteReader();
 
       while (dReader.Read())
       {
@@ -844,12 +844,12 @@ public class PelsatecUser : MySqlObject
 
     MySqlConnection conn = GetConnection();
 
-    MySqlCommand sqlCommmand = new MySqlCommand(selectStr, conn);
+    MySqlCommand sqlCommand = new MySqlCommand(selectStr, conn);
 
     try
     {
       conn.Open();
-      MySqlDataReader dReader = sqlCommmand.ExecuteReader();
+      MySqlDataReader dReader = sqlCommand.ExecuteReader();
 
       while (dReader.Read())
       {

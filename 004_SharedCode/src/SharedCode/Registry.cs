@@ -60,14 +60,14 @@ namespace SharedCode
 			{
 				// Each level is opened writable, or created if missing. Any failure returns null,
 				// and the instance methods above check for that.
-				RegistryKey rkCompany = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
-				if (rkCompany == null) { rkCompany = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE"); }
-				RegistryKey rkVendor = rkCompany.OpenSubKey(companyName, true);
-				if (rkVendor == null) { rkVendor = rkCompany.CreateSubKey(companyName); }
-				RegistryKey rkApp = rkVendor.OpenSubKey(applicationName, true);
-				if (rkApp == null) { rkApp = rkVendor.CreateSubKey(applicationName); }
-				rkVendor.Close();
+				RegistryKey rkSoftware = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
+				if (rkSoftware == null) { rkSoftware = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE"); }
+				RegistryKey rkCompany = rkSoftware.OpenSubKey(companyName, true);
+				if (rkCompany == null) { rkCompany = rkSoftware.CreateSubKey(companyName); }
+				RegistryKey rkApp = rkCompany.OpenSubKey(applicationName, true);
+				if (rkApp == null) { rkApp = rkCompany.CreateSubKey(applicationName); }
 				rkCompany.Close();
+				rkSoftware.Close();
 				return rkApp;
 			}
 			catch (Exception ex)
