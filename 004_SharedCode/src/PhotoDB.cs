@@ -31,12 +31,12 @@ public class PhotoDB
 
     public void ResetPhotoSet(int subscriberID)
     {
-        Photo[] junk = CurrentPhotoSet(subscriberID, true);
+        CurrentPhotoSet(subscriberID, true);
     }
 
     public Upload [] RecentDownloads(int subscriberID)
     {
-        Photo[] photoSet = CurrentPhotoSet(subscriberID);
+        CurrentPhotoSet(subscriberID);
         Upload uploadDBer = new Upload(connectionString);
         List<Upload> list = new List<Upload>();
         foreach (Download currentDownload in new Download(connectionString).GetCurrentDownloads(subscriberID, 1))
@@ -51,11 +51,11 @@ public class PhotoDB
 
     public Upload [] RecentDownloads(int subscriberID, DateTime since, int limit)
     {
-        int daysIgo = DateTime.Now.Subtract(since).Days;
-        Photo[] photoSet = CurrentPhotoSet(subscriberID);
+        int daysAgo = DateTime.Now.Subtract(since).Days;
+        CurrentPhotoSet(subscriberID);
         Upload uploadDBer = new Upload(connectionString);
         List<Upload> list = new List<Upload>();
-        foreach (Download currentDownload in new Download(connectionString).GetCurrentDownloads(subscriberID, daysIgo))
+        foreach (Download currentDownload in new Download(connectionString).GetCurrentDownloads(subscriberID, daysAgo))
         {
             if (list.Count < limit)
             {
@@ -145,7 +145,7 @@ public class PhotoDB
         foreach (Download download in currentDownload)
         {
             PelsatecUser publisher = new PelsatecUser(connectionString).DBFind(download.PublisherID);
-            if (publisher.UserType == 2)
+            if (publisher.UserType == (int)PelsatecUser.UserTypes.Advertiser)
                 currentAdvCount++;
         }
 
@@ -202,7 +202,7 @@ public class PhotoDB
             if (publisher != null)
             {
                 // Advertisers (2) and UserType 1 keep weight 1; every other type gets 2.
-                if (publisher.UserType != 1 && publisher.UserType != 2)
+                if (publisher.UserType != (int)PelsatecUser.UserTypes.Collection && publisher.UserType != (int)PelsatecUser.UserTypes.Advertiser)
                     weighting = 2;
 
                 // publisher is high priority, weight them up more than normals
@@ -264,7 +264,7 @@ public class PhotoDB
 
                     PelsatecUser findPublisher = new PelsatecUser(connectionString).FindByID(setToUse.PublisherID);
                     // enforce no more than ttlAdv == advertisers; a rejected duplicate takes no slot
-                    if (filename != null && findPublisher.UserType == 2)
+                    if (filename != null && findPublisher.UserType == (int)PelsatecUser.UserTypes.Advertiser)
                     {
                         // currentAdvCount has the current total, we want to check this filename before the move
                         if (currentAdvCount < ttlAdv)
@@ -807,7 +807,7 @@ public class PhotoDB
         DateTime cycleDate = subscriber.NormalCycleDate;
         if (priority)
             cycleDate = subscriber.PriorityCycleDate;
-        if (publisher.UserType == 1)
+        if (publisher.UserType == (int)PelsatecUser.UserTypes.Collection)
             cycleDate = subscriber.ThemeCycleDate;
 
         cmd.CommandText = @"SELECT COUNT('x') 
@@ -848,7 +848,7 @@ public class PhotoDB
         DateTime cycleDate = subscriber.NormalCycleDate;
         if (priority)
             cycleDate = subscriber.PriorityCycleDate;
-        if (publisher.UserType == 1)
+        if (publisher.UserType == (int)PelsatecUser.UserTypes.Collection)
             cycleDate = subscriber.ThemeCycleDate;
 
         cmd.CommandText = @"SELECT COUNT('x') 

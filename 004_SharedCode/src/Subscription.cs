@@ -216,8 +216,8 @@ public class Subscription : MySqlObject
 
 				// Conns for users of the wrong type are never stored, so every later row for that
 				// user repeats the lookups above.
-				if ((themes && targetUser.UserType == 1) || // For themes we need a theme
-					(!themes && targetUser.UserType == 0))  // For connections we don't want themes
+				if ((themes && targetUser.UserType == (int)PelsatecUser.UserTypes.Collection) || // For themes we need a theme
+					(!themes && targetUser.UserType == (int)PelsatecUser.UserTypes.User))  // For connections we don't want themes
 				{
 					cxns[targetUserID] = conn;
 				}
@@ -393,14 +393,14 @@ public class Subscription : MySqlObject
 		PelsatecUser dbAdvertisers = new PelsatecUser(ConnectionString);
 		foreach (PelsatecUser user in dbAdvertisers.DBFind("WHERE UserType = ?advertiser", string.Empty, new MySqlParameter("?advertiser", (int)PelsatecUser.UserTypes.Advertiser)))
 		{
-			Subscription dbSUbs = new Subscription(ConnectionString);
-			dbSUbs.OKPublisher = true;
-			dbSUbs.OKSubscriber = true;
-			dbSUbs.OnlyOnce = false;
-			dbSUbs.Priority = false;
-			dbSUbs.PublisherID = user.UserID;
-			dbSUbs.SubscriberID = subscriberID;
-			subscriptions.Add(dbSUbs);
+			Subscription dbSub = new Subscription(ConnectionString);
+			dbSub.OKPublisher = true;
+			dbSub.OKSubscriber = true;
+			dbSub.OnlyOnce = false;
+			dbSub.Priority = false;
+			dbSub.PublisherID = user.UserID;
+			dbSub.SubscriberID = subscriberID;
+			subscriptions.Add(dbSub);
 		}
 		return subscriptions;
 	}

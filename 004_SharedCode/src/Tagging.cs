@@ -96,10 +96,7 @@ public class Tagging : MySqlObject
     /// </summary>
     public string GetList(int uploadID)
     {
-        String whereClauze = "";
-        MySqlParameter[] msps = { };
-
-        new Tag().DBCount(whereClauze, msps);
+        new Tag().DBCount(string.Empty);
 
 
         string retVal = string.Empty;
