@@ -13,12 +13,12 @@ namespace PelsatecInstallerLauncher
             if (registry.GetKey("RunInstaller") != string.Empty)
             {
                 var installDir = registry.GetKey("InstallDir");
-                installDir = Path.Combine(installDir, "Pelsatec.exe");
+                var installerPath = Path.Combine(installDir, "Pelsatec.exe");
 
-                if (File.Exists(installDir))
+                if (File.Exists(installerPath))
                 {
                     var p = new Process();
-                    p.StartInfo.FileName = installDir;
+                    p.StartInfo.FileName = installerPath;
                     p.Start();
                     p.WaitForExit();
                 }
