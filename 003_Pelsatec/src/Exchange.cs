@@ -106,16 +106,16 @@ namespace Pelsatec
                         UploadFiles(manifest, pelsatecService, encryptedKey, NowPlayingFolder);
 
                         int waitForDownloads = 600;
-                        int staticValue = downloadsRequested.Count; // in case one download fails and never returns
-                        while (waitForDownloads > 0 && staticValue > 0)
+                        int pendingCount = downloadsRequested.Count; // in case one download fails and never returns
+                        while (waitForDownloads > 0 && pendingCount > 0)
                         {
                             if (downloadsRequested.Count <= 0) break;
-                            if (downloadsRequested.Count < staticValue)
+                            if (downloadsRequested.Count < pendingCount)
                             {
                                 // This loop is to time out the operation after 1 minute in case things just never complete
                                 // for one reason or another.
                                 waitForDownloads = 600;
-                                staticValue = downloadsRequested.Count;
+                                pendingCount = downloadsRequested.Count;
                             }
                             Thread.Sleep(100);
                             waitForDownloads--;
@@ -307,13 +307,13 @@ namespace Pelsatec
 
         private void DownloadUpgradeInstaller(Service_4_00 pelsatecService, string encryptedKey)
         {
-			string NEW_INSTALLER_PATH = myRegistry.GetKey("InstallDir") + @"\Pelsatec.exe";
-			if (System.IO.File.Exists(NEW_INSTALLER_PATH))
+			string newInstallerPath = myRegistry.GetKey("InstallDir") + @"\Pelsatec.exe";
+			if (System.IO.File.Exists(newInstallerPath))
             {
-				System.IO.File.Delete(NEW_INSTALLER_PATH);
+				System.IO.File.Delete(newInstallerPath);
 			}
 			SvcMsg_Installer installer = pelsatecService.ServeInstaller(encryptedKey);
-            FileStream fileStream = System.IO.File.Create(NEW_INSTALLER_PATH);
+            FileStream fileStream = System.IO.File.Create(newInstallerPath);
             fileStream.Write(installer.Exe, 0, installer.Exe.Length);
             fileStream.Close();
             WriteToLog("Setting upgrade installer indication in registry");
@@ -494,7 +494,7 @@ namespace Pelsatec
 					fs.Close();
 				}
 
-				// Dottext likes to skip the xml node name like we want it to.  l <ArrayOfPhoto> goes away when we save, but <Photoset> gets added.
+				// XmlSerializer names the root node <ArrayOfPhoto>; it goes away when we save, and <Photoset> takes its place.
 				// so...
 				string[] lines = File.ReadAllLines(NowPlayingFolder + @"\Photoset.xml");
 				using (TextWriter tw = new StreamWriter(NowPlayingFolder + @"\Photoset.xml"))
