@@ -434,16 +434,16 @@ public class Upload : MySqlObject
     public void SetImageHash()
     {
         ImageHash = string.Empty;
-        System.Drawing.Image img1 = null;
+        System.Drawing.Image img = null;
         try
         {
             using (System.IO.FileStream fs = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
-                img1 = System.Drawing.Image.FromStream(fs);
+                img = System.Drawing.Image.FromStream(fs);
 
                 // Get the image's bytes - not exact science, but good enough. The image needs its
                 // stream until the bitmap is made from it.
-                using System.Drawing.Bitmap b = new System.Drawing.Bitmap(img1);
+                using System.Drawing.Bitmap b = new System.Drawing.Bitmap(img);
                 fs.Close();
                 // One byte per pixel. For example a 1000x800 image gives 800,000 bytes, and
                 // GetPixel is called that many times.
@@ -465,8 +465,8 @@ public class Upload : MySqlObject
         catch { }
         finally
         {
-            if (img1 != null)
-                img1.Dispose();
+            if (img != null)
+                img.Dispose();
         }
     }
     /// <summary>
